@@ -1,0 +1,69 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace LanreTia;
+
+/// <summary>Plain Win32 task dialogs (TaskDialogIndirect).</summary>
+internal static class TaskDialogs
+{
+	private const int TDF_POSITION_RELATIVE_TO_WINDOW = 0x1000;
+	private const int TDF_ALLOW_DIALOG_CANCELLATION = 0x8;
+	/// <summary>
+	/// This is the warning icon resource id, passed in the main icon field.
+	/// </summary>
+	private const int TD_WARNING_ICON = 65535;
+
+	/// <summary>Shows a Yes/No-style confirmation. Returns true when the "accept" button fires.</summary>
+	public static bool Confirm(string title, string body, string deny, string accept, bool acceptIsDefault = false)
+	{
+		var bDeny = Marshal.StringToCoTaskMemUni(deny);
+		var bAccept = Marshal.StringToCoTaskMemUni(accept);
+		var buttons = new NativeMethods.TASKDIALOG_BUTTON[2];
+		// The IDs are what TaskDialogIndirect reports back; 2 means accept.
+		buttons[0].nButtonID = 1; buttons[0].pszButtonText = bDeny;
+		buttons[1].nButtonID = 2; buttons[1].pszButtonText = bAccept;
+		// The config holds a pointer to a native array, so each entry is copied at i × entry size.
+		// With 16-byte entries, the second starts at byte 16.
+		var buttonArray = Marshal.AllocCoTaskMem(Marshal.SizeOf<NativeMethods.TASKDIALOG_BUTTON>() * 2);
+		for (int i = 0; i < 2; i++)
+			Marshal.StructureToPtr(buttons[i], buttonArray + i * Marshal.SizeOf<NativeMethods.TASKDIALOG_BUTTON>(), false);
+
+		// Deny is the default unless the caller asks otherwise, so Enter does not accept by
+		// accident.
+		var config = new NativeMethods.TASKDIALOGCONFIG
+		{
+			cbSize = (uint)Marshal.SizeOf<NativeMethods.TASKDIALOGCONFIG>(),
+			hwndParent = IntPtr.Zero,
+			dwFlags = TDF_ALLOW_DIALOG_CANCELLATION | TDF_POSITION_RELATIVE_TO_WINDOW,
+			pszWindowTitle = Marshal.StringToCoTaskMemUni("LanreTia"),
+			pszMainInstruction = Marshal.StringToCoTaskMemUni(title),
+			pszContent = Marshal.StringToCoTaskMemUni(body),
+			pszMainIcon = TD_WARNING_ICON,
+			cButtons = 2,
+			pButtons = buttonArray,
+			nDefaultButton = acceptIsDefault ? 2 : 1,
+		};
+		// The dialog reads these strings throughout the call, so they are freed only after it
+		// returns.
+		try
+		{
+			NativeMethods.TaskDialogIndirect(ref config, out int pressed, IntPtr.Zero, IntPtr.Zero);
+			return pressed == 2;
+		}
+		finally
+		{
+			Marshal.FreeCoTaskMem(bDeny);
+			Marshal.FreeCoTaskMem(bAccept);
+			Marshal.FreeCoTaskMem(buttonArray);
+			Marshal.FreeCoTaskMem(config.pszWindowTitle);
+			Marshal.FreeCoTaskMem(config.pszMainInstruction);
+			Marshal.FreeCoTaskMem(config.pszContent);
+		}
+	}
+
+	public static bool ConfirmDiscard() => Confirm(
+		L10n.T("alert-discard-title"),
+		L10n.T("alert-discard-body"),
+		L10n.T("alert-cancel"),
+		L10n.T("alert-discard"));
+}
