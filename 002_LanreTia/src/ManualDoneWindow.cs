@@ -122,7 +122,7 @@ internal sealed class ManualDoneWindow : Window
         Closed += (_, _) => _timer.Stop();
     }
 
-    public void Present(bool activate)
+    public void Present(bool activate = true)
     {
         try
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using LanreTia.Core;
 
 namespace LanreTia;
 
@@ -23,7 +24,7 @@ internal static class TaskDialogs
 		buttons[0].nButtonID = 1; buttons[0].pszButtonText = bDeny;
 		buttons[1].nButtonID = 2; buttons[1].pszButtonText = bAccept;
 		// The config holds a pointer to a native array, so each entry is copied at i × entry size.
-		// With 16-byte entries, the second starts at byte 16.
+		// The entries are packed, so on 64-bit each is 12 bytes and the second starts at byte 12.
 		var buttonArray = Marshal.AllocCoTaskMem(Marshal.SizeOf<NativeMethods.TASKDIALOG_BUTTON>() * 2);
 		for (int i = 0; i < 2; i++)
 			Marshal.StructureToPtr(buttons[i], buttonArray + i * Marshal.SizeOf<NativeMethods.TASKDIALOG_BUTTON>(), false);
@@ -66,4 +67,42 @@ internal static class TaskDialogs
 		L10n.T("alert-discard-body"),
 		L10n.T("alert-cancel"),
 		L10n.T("alert-discard"));
+
+	/// <summary>
+	/// Asks about a lanretia: enroll link: connect for a site already allowed, allow for an unknown
+	/// one while unknown sites may be prompted. Returns the message with the answer as its action
+	/// ("connect", "allow" or "deny"), or null for a link that cannot be used.
+	/// </summary>
+	public static EnrollMessage? PromptEnroll(string enrollUrl, OriginTrust trust)
+	{
+		var message = ParseEnrollLink(enrollUrl);
+		if (message is null) { DeskLog.Line("setup ignore invalid link"); return null; }
+		var site = OriginNorm.Parse(message.Site)!;
+		bool known = trust.IsAllowed(site);
+		if (!known && !trust.PromptUnknownOrigins) { DeskLog.Line($"setup ignore origin={site}"); return null; }
+		var accept = known ? "connect" : "allow";
+		var yes = Confirm(L10n.T($"alert-{accept}-title", site), L10n.T("alert-site-body"), L10n.T("alert-deny"), L10n.T($"alert-{accept}"));
+		message.Action = yes ? accept : "deny";
+		return message;
+	}
+
+	/// <summary>
+	/// Reads lanretia://enroll?site=ORIGIN&amp;s=SECRET. Null unless the scheme is lanretia and both
+	/// the site and the secret are present.
+	/// </summary>
+	internal static EnrollMessage? ParseEnrollLink(string link)
+	{
+		if (!Uri.TryCreate(link.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != "lanretia") return null;
+		var message = new EnrollMessage();
+		foreach (var pair in uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
+		{
+			int eq = pair.IndexOf('=');
+			if (eq < 0) continue;
+			var value = Uri.UnescapeDataString(pair[(eq + 1)..].Replace('+', ' '));
+			if (pair[..eq] == "site") message.Site = value;
+			else if (pair[..eq] == "s") message.Secret = value;
+		}
+		if (OriginNorm.Parse(message.Site) is null || message.Secret.Length == 0) return null;
+		return message;
+	}
 }
