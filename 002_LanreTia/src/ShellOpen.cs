@@ -7,8 +7,10 @@ namespace LanreTia;
 /// <summary>Hands files to the shell: open with the default editor, reveal in Explorer, save a copy.</summary>
 internal static class ShellOpen
 {
+    /// <summary>An editor that already has the file open is brought forward instead of starting another.</summary>
     public static void OpenFile(string path)
     {
+        if (FileOpeners.IsEditorPresent(path)) { FileOpeners.BringToFront(path, 0); return; }
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose(); }
         catch (Exception e) { DeskLog.Line($"open failed: {e.Message}"); }
     }
