@@ -115,7 +115,7 @@ public sealed class SessionEngine
             catch (Exception e) when (e is HelperException or HttpRequestException or TaskCanceledException)
             {
                 DeskLog.Line($"refresh {s.LogLabel}: {e.Message}");
-                if (e is HelperException h) Fail(s, h);
+                if (e is HelperException h) { Fail(s, h); Save(s); }
             }
         }
         return 0;
@@ -194,7 +194,6 @@ public sealed class SessionEngine
         };
         s.NeedsRecovery = true;
         s.LastError = e.Message;
-        Save(s);
     }
 
     private async Task TryUnlock(SessionState s)

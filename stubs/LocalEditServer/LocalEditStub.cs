@@ -72,6 +72,15 @@ public sealed class LocalEditStub : IDisposable
         if (file.LockId is not null && file.LockExpires < DateTimeOffset.UtcNow) file.LockId = file.LockOwner = null;
         var sentLock = req.Headers["X-Galvilia-Lock"];
         var heldByOther = file.LockId is not null && file.LockOwner != user;
+        // Writes, refreshes and unlocks need the caller's own lock: 423 while another user holds
+        // it, 409 when the sent lock id is not the current one.
+        bool NotHolding()
+        {
+            if (heldByOther) LockedReply(res, file);
+            else if (file.LockId is null || sentLock != file.LockId) Json(res, 409, new { error = "lock not held" });
+            else return false;
+            return true;
+        }
         switch (req.HttpMethod, action)
         {
             case ("GET", ""):
@@ -81,8 +90,7 @@ public sealed class LocalEditStub : IDisposable
                 res.OutputStream.Write(file.Content);
                 return;
             case ("PUT", ""):
-                if (heldByOther) { LockedReply(res, file); return; }
-                if (file.LockId is null || sentLock != file.LockId) { Json(res, 409, new { error = "lock not held" }); return; }
+                if (NotHolding()) return;
                 using (var body = new MemoryStream()) { req.InputStream.CopyTo(body); file.Content = body.ToArray(); }
                 file.Version++;
                 res.Headers["ETag"] = $"\"v{file.Version}\"";
@@ -96,14 +104,12 @@ public sealed class LocalEditStub : IDisposable
                 LockReply(res, file);
                 return;
             case ("POST", "lock/refresh"):
-                if (heldByOther) { LockedReply(res, file); return; }
-                if (file.LockId is null || sentLock != file.LockId) { Json(res, 409, new { error = "lock not held" }); return; }
+                if (NotHolding()) return;
                 file.LockExpires = DateTimeOffset.UtcNow.AddSeconds(LockSeconds);
                 LockReply(res, file);
                 return;
             case ("POST", "unlock"):
-                if (heldByOther) { LockedReply(res, file); return; }
-                if (file.LockId is null || sentLock != file.LockId) { Json(res, 409, new { error = "lock not held" }); return; }
+                if (NotHolding()) return;
                 file.LockId = file.LockOwner = null;
                 res.StatusCode = 204;
                 return;
