@@ -20,9 +20,9 @@ internal static class TaskDialogs
 		var bDeny = Marshal.StringToCoTaskMemUni(deny);
 		var bAccept = Marshal.StringToCoTaskMemUni(accept);
 		var buttons = new NativeMethods.TASKDIALOG_BUTTON[2];
-		// The IDs are what TaskDialogIndirect reports back; 2 means accept.
-		buttons[0].nButtonID = 1; buttons[0].pszButtonText = bDeny;
-		buttons[1].nButtonID = 2; buttons[1].pszButtonText = bAccept;
+		// The IDs are what TaskDialogIndirect reports back; 6 (IDYES) means accept, and no dismissal reports it.
+		buttons[0].nButtonID = 7; buttons[0].pszButtonText = bDeny;
+		buttons[1].nButtonID = 6; buttons[1].pszButtonText = bAccept;
 		// The config holds a pointer to a native array, so each entry is copied at i × entry size.
 		// The entries are packed, so on 64-bit each is 12 bytes and the second starts at byte 12.
 		var buttonArray = Marshal.AllocCoTaskMem(Marshal.SizeOf<NativeMethods.TASKDIALOG_BUTTON>() * 2);
@@ -42,14 +42,14 @@ internal static class TaskDialogs
 			pszMainIcon = TD_WARNING_ICON,
 			cButtons = 2,
 			pButtons = buttonArray,
-			nDefaultButton = acceptIsDefault ? 2 : 1,
+			nDefaultButton = acceptIsDefault ? 6 : 7,
 		};
 		// The dialog reads these strings throughout the call, so they are freed only after it
 		// returns.
 		try
 		{
 			NativeMethods.TaskDialogIndirect(ref config, out int pressed, IntPtr.Zero, IntPtr.Zero);
-			return pressed == 2;
+			return pressed == 6;
 		}
 		finally
 		{
