@@ -77,11 +77,15 @@ public sealed class SessionEngine
         return 0;
     });
 
-    /// <summary>Uploads the local copy again, whatever its state; failures are thrown.</summary>
+    /// <summary>
+    /// Uploads the local copy again, whatever its state; failures are thrown. Once the editor has
+    /// closed, a successful retry finishes the session as <see cref="EditorClosed"/> would.
+    /// </summary>
     public Task RetryUpload(string id) => Locked(async () =>
     {
         if (!_states.TryGetValue(id, out var s)) return 0;
         if (await Upload(s, force: true).ConfigureAwait(false) is { } failure) throw failure;
+        if (s.EditorClosed) await Finish(s).ConfigureAwait(false);
         return 0;
     });
 
@@ -92,15 +96,22 @@ public sealed class SessionEngine
     public Task<string?> EditorClosed(string id) => Locked<string?>(async () =>
     {
         if (!_states.TryGetValue(id, out var s) || s.Status == SessionStatus.Uploaded) return null;
+        s.EditorClosed = true;
         await Upload(s, force: false).ConfigureAwait(false);
         if (s.NeedsRecovery || s.Dirty) return null;
+        await Finish(s).ConfigureAwait(false);
+        return s.Filename;
+    });
+
+    /// <summary>Unlocks and marks the session done once the editor has closed and the server has the file.</summary>
+    private async Task Finish(SessionState s)
+    {
         await TryUnlock(s).ConfigureAwait(false);
         s.Status = SessionStatus.Uploaded;
         s.LockId = null;
         s.Token = null;
         Save(s);
-        return s.Filename;
-    });
+    }
 
     /// <summary>Refreshes the locks of open sessions.</summary>
     public Task Heartbeat() => Locked(async () =>

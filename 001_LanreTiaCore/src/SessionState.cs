@@ -18,6 +18,8 @@ public sealed record SessionState
     public bool Dirty { get; set; }
     public string? LastError { get; set; }
     public bool NeedsRecovery { get; set; }
+    /// <summary>The editor has closed (or editing was completed); a later successful retry finishes the session.</summary>
+    public bool EditorClosed { get; set; }
     public DateTimeOffset? LastUploadedAt { get; set; }
 
     /// <summary>Names the session in the log without its URL or ticket.</summary>

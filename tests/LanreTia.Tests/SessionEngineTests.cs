@@ -86,6 +86,25 @@ public sealed class SessionEngineTests : IDisposable
     }
 
     [Fact]
+    public async Task A_retry_that_succeeds_after_the_editor_closed_unlocks_and_finishes()
+    {
+        var engine = Engine();
+        var snap = await engine.HandleLaunch(Launch());
+        _stub.Tickets.Remove("alice-ticket");
+        await File.WriteAllTextAsync(snap.FilePath, "v2");
+        await engine.MaybePut(snap.State.SessionId);
+        Assert.Null(await engine.EditorClosed(snap.State.SessionId));
+        Assert.NotNull(_stub.Files["report.txt"].LockId);
+
+        _stub.Tickets["alice-ticket"] = "alice";
+        await engine.RetryUpload(snap.State.SessionId);
+        Assert.Equal("v2"u8.ToArray(), _stub.Files["report.txt"].Content);
+        Assert.Null(_stub.Files["report.txt"].LockId);
+        var state = (await engine.Get(snap.State.SessionId))!.State;
+        Assert.Equal((SessionStatus.Uploaded, null, null), (state.Status, state.LockId, state.Token));
+    }
+
+    [Fact]
     public async Task A_lost_lock_is_a_conflict_and_a_lock_held_by_another_is_refused()
     {
         var engine = Engine();
