@@ -325,9 +325,9 @@ public static class LoopbackHttp
                 headersDone = true;
                 try
                 {
-                    // The head is parsed once; a GET or OPTIONS returns at once without waiting
-                    // for more bytes, and for a POST the parsed body length sets how much to wait
-                    // for.
+                    // The head is parsed once it is whole; a GET or OPTIONS returns at once
+                    // without waiting for more bytes, and for a POST the parsed body length sets
+                    // how much to wait for.
                     var view = Parse(snapshot);
                     contentLength = view.Body.Length;
                     if (view.Method != "POST")
@@ -336,10 +336,16 @@ public static class LoopbackHttp
                         return true;
                     }
                 }
-                catch (HelperException)
+                catch (HelperException e)
                 {
-                    // A parse error still returns true with the bytes read so far, so the message
-                    // is passed on rather than dropped.
+                    // A POST body still in flight is parsed again after the next read; any other
+                    // parse error still returns true with the bytes read so far, so the message is
+                    // passed on rather than dropped.
+                    if (e.Detail == "incomplete body")
+                    {
+                        headersDone = false;
+                        continue;
+                    }
                     raw = snapshot;
                     return true;
                 }

@@ -73,6 +73,31 @@ public class LoopbackTests
         Assert.False(open.Headers.ContainsKey("Access-Control-Allow-Origin"));
     }
 
+    /// <summary>Hands out one chunk per Read, as a socket does when the body follows the head.</summary>
+    private sealed class ChunkedStream(Queue<byte[]> chunks) : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (!chunks.TryDequeue(out var chunk)) return 0;
+            chunk.CopyTo(buffer, offset);
+            return chunk.Length;
+        }
+    }
+
+    [Fact]
+    public void Open_whose_body_arrives_after_its_head_is_read_whole_and_reaches_OnOpen()
+    {
+        var challenge = "split-challenge-0004";
+        var mac = PairingMac.Macs([Secret], Site, challenge).Single();
+        var body = "{\"file_url\":\"https://app.example/local-edit/files/a.txt\",\"token\":\"t1\"}";
+        var head = $"POST /open HTTP/1.1\r\nOrigin: {Site}\r\nX-LanreTia-Challenge: {challenge}\r\nX-LanreTia-Mac: {mac}\r\nContent-Length: {body.Length}\r\n\r\n";
+        var stream = new ChunkedStream(new([Encoding.ASCII.GetBytes(head), Encoding.ASCII.GetBytes(body)]));
+
+        Assert.True(LoopbackHttp.TryReadMessage(stream, out var raw));
+        Assert.Equal(200, Handler().Handle(LoopbackHttp.Parse(raw)).Status);
+        Assert.Single(_opened);
+    }
+
     [Theory]
     [InlineData("{\"file_url\":\"ftp://app.example/f.txt\",\"token\":\"t\"}", HelperErrorKind.InvalidFileUrl)]
     [InlineData("{\"file_url\":\"https://app.example/\",\"token\":\"t\"}", HelperErrorKind.InvalidFileUrl)]
