@@ -24,7 +24,7 @@ public sealed class LocalEditClient
     public async Task<GetResult> Get(Uri fileUrl, string token, string dest, CancellationToken ct = default)
     {
         var req = BaseRequest(fileUrl, token, HttpMethod.Get);
-        var response = await _http.Download(req, dest, ct).ConfigureAwait(false);
+        using var response = await _http.Download(req, dest, ct).ConfigureAwait(false);
         // Download hands back no body bytes, so ThrowIfNeeded gets an empty array: a 423 then
         // yields a null owner and lock, and other failures carry empty text.
         await ThrowIfNeeded(response, []).ConfigureAwait(false);
