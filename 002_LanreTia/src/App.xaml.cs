@@ -175,6 +175,12 @@ public partial class App : Application
         var status = await _controller.ManualStatus(id);
         // The session may have left manual mode during the await, so no window opens for it then.
         if (status is null || !_controller.IsManual(id)) return;
+        // Another call may have opened the window during the await; that one is raised instead.
+        if (_manualWindows.TryGetValue(id, out existing))
+        {
+            existing.Present(activate);
+            return;
+        }
 
         var win = new ManualDoneWindow(
             status,

@@ -25,9 +25,10 @@ internal static class Toasts
 				return;
 			}
 
-			// The invoke handler must be attached before Register. Every invocation raises
-			// Activated, whatever the arguments are.
-			Manager.NotificationInvoked += (_, _) => Activated?.Invoke();
+			// The invoke handler must be attached before Register, and only once however often
+			// Register runs. Every invocation raises Activated, whatever the arguments are.
+			Manager.NotificationInvoked -= OnInvoked;
+			Manager.NotificationInvoked += OnInvoked;
 			var iconPath = System.IO.Path.Combine(
 				System.AppContext.BaseDirectory, "Assets", "AppIcon.ico");
 			Manager.Register("LanreTia", new Uri(iconPath));
@@ -40,6 +41,8 @@ internal static class Toasts
 			DeskLog.Line("toast register: " + ex.Message);
 		}
 	}
+
+	private static void OnInvoked(AppNotificationManager sender, AppNotificationActivatedEventArgs args) => Activated?.Invoke();
 
 	public static void Show(string title, string body)
 	{

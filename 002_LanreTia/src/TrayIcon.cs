@@ -147,8 +147,9 @@ internal sealed class TrayIcon : IDisposable
         {
             // NOTIFYICON_VERSION_4 では LOWORD が通知イベント、HIWORD がアイコン ID。
             var evt = lParam.ToInt32() & 0xFFFF;
-            if (evt is NativeMethods.WM_CONTEXTMENU or NativeMethods.WM_LBUTTONUP or NativeMethods.WM_RBUTTONUP ||
-                evt == NativeMethods.NIN_SELECT)
+            // A left click ends in NIN_SELECT and a right click in WM_CONTEXTMENU, each after its
+            // button-up, so only these two open the menu.
+            if (evt is NativeMethods.WM_CONTEXTMENU || evt == NativeMethods.NIN_SELECT)
                 ShowMenu();
             return IntPtr.Zero;
         }
