@@ -178,6 +178,9 @@ public static class LoopbackHttp
     public const int MaxHeaders = 16 * 1024;
     public const int MaxOpenBody = 64 * 1024;
 
+    /// <summary>The detail Parse gives a POST whose body has not all arrived yet.</summary>
+    private const string IncompleteBody = "incomplete body";
+
     public static HttpRequestView Parse(byte[] raw)
     {
         // The offset points at the blank line, so head excludes the closing CRLF CRLF and the body
@@ -267,7 +270,7 @@ public static class LoopbackHttp
             body = new byte[length];
             // Bytes beyond the declared length are ignored.
             if (raw.Length - bodyStart < length)
-                throw HelperException.Io("incomplete body");
+                throw HelperException.Io(IncompleteBody);
             Buffer.BlockCopy(raw, bodyStart, body, 0, length);
         }
 
@@ -341,7 +344,7 @@ public static class LoopbackHttp
                     // A POST body still in flight is parsed again after the next read; any other
                     // parse error still returns true with the bytes read so far, so the message is
                     // passed on rather than dropped.
-                    if (e.Detail == "incomplete body")
+                    if (e.Detail == IncompleteBody)
                     {
                         headersDone = false;
                         continue;
