@@ -180,7 +180,7 @@ public sealed class LocalEditClient
         // Only 401, 409, 412 and 423 map to specific errors, and 423 carries the owner and lock
         // fields when present; a status such as 404 or 500 becomes a generic error holding the
         // body decoded as UTF-8.
-        HelperException e = status switch
+        throw status switch
         {
             401 => HelperException.Unauthorized(),
             409 => HelperException.Conflict(),
@@ -188,6 +188,5 @@ public sealed class LocalEditClient
             423 => HelperException.Locked(fields.GetValueOrDefault("owner"), fields.GetValueOrDefault("lock")),
             _ => HelperException.Http(status, text),
         };
-        throw e;
     }
 }

@@ -14,7 +14,7 @@ using System.Text.Json;
 
 namespace LanreTia.Core;
 
-/// <summary>Exact-Origin policy for the loopback responses (spec §8.4).</summary>
+/// <summary>Exact-Origin policy for the loopback responses.</summary>
 public abstract record LoopbackCors
 {
     /// <summary>
@@ -59,7 +59,7 @@ public abstract record LoopbackCors
             : NoneValue;
 }
 
-/// <summary>The JSON body served at `GET /status` (spec §8.4).</summary>
+/// <summary>The JSON body served at `GET /status`.</summary>
 public sealed class LoopbackStatus
 {
     public bool Ok { get; set; } = true;
@@ -366,7 +366,7 @@ public static class LoopbackHttp
     }
 }
 
-/// <summary>Per-method handling for the loopback computer channel (spec §8.4).</summary>
+/// <summary>Per-method handling for the loopback computer channel.</summary>
 public sealed class LoopbackHandler
 {
     /// <summary>
@@ -458,7 +458,7 @@ public sealed class LoopbackHandler
         // The MAC is checked against the normalized origin; a missing challenge header is parsed
         // as an empty string.
         bool macOk = key is not null && challenge is not null &&
-            !string.IsNullOrEmpty(mac) && PairingValid(key, challenge, mac!);
+            !string.IsNullOrEmpty(mac) && PairingValid(key, challenge, mac);
         if (!macOk)
             return Json(401, "{\"ok\":false}", cors);
 
@@ -495,9 +495,8 @@ public sealed class LoopbackHandler
         {
             view.Headers["Access-Control-Allow-Origin"] = exact.Origin;
             view.Headers["Vary"] = "Origin";
-            view.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
-            view.Headers["Access-Control-Allow-Headers"] =
-                "Content-Type, X-LanreTia-Challenge, X-LanreTia-Mac";
+            view.Headers["Access-Control-Allow-Methods"] = LoopbackCors.AllowMethods;
+            view.Headers["Access-Control-Allow-Headers"] = LoopbackCors.AllowHeaders;
             view.Headers["Access-Control-Allow-Private-Network"] = "true";
         }
         return view;
