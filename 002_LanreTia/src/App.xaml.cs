@@ -270,7 +270,7 @@ public partial class App : Application
     {
         if (_lifetime != null) return;
         var win = new Window { Title = "LanreTia" };
-        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(win);
+        var hwnd = WindowNative.GetWindowHandle(win);
         var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
         var appWindow = AppWindow.GetFromWindowId(windowId);
         appWindow.IsShownInSwitchers = false;

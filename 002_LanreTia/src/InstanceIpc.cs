@@ -61,7 +61,7 @@ internal static class InstanceIpc
             return null;
         }
         var length = BinaryPrimitives.ReadInt32LittleEndian(header);
-        if (length < 0 || length > 8 * 1024)
+        if (length < 0 || length > EnrollIpc.MaxBytes)
         {
             return null;
         }

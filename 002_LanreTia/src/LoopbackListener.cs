@@ -4,7 +4,7 @@ using LanreTia.Core;
 
 namespace LanreTia;
 
-/// <summary>Minimal loopback-only listener for /health and /open.</summary>
+/// <summary>Minimal loopback-only listener for /status and /open.</summary>
 internal sealed class LoopbackListener : IDisposable
 {
     private readonly LoopbackHandler _handler;

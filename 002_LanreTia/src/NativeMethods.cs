@@ -11,7 +11,7 @@ internal static class NativeMethods
 
     public const uint WS_EX_TOOLWINDOW = 0x80;
     public const uint WM_NULL = 0x0000, WM_CLOSE = 0x0010, WM_QUERYENDSESSION = 0x0011, WM_ENDSESSION = 0x0016;
-    public const int WM_CONTEXTMENU = 0x007B, WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205, NIN_SELECT = 0x0400;
+    public const int WM_CONTEXTMENU = 0x007B, NIN_SELECT = 0x0400;
     public const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2, NIM_SETVERSION = 4;
     public const uint NIF_MESSAGE = 0x1, NIF_ICON = 0x2, NIF_TIP = 0x4, NIF_SHOWTIP = 0x80;
     public const uint NOTIFYICON_VERSION_4 = 4;

@@ -25,7 +25,7 @@ internal sealed class TrayIcon : IDisposable
     public event Action? QuitClicked;
     public event Action<string, string>? SessionAction; // (session_id, "folder"|"open"|"copy"|"retry"|"done"|"discard")
     public Func<IReadOnlyList<TraySession>> Sessions { get; set; } = () => [];
-    public Func<(int Published, int Removed)> Counts { get; set; } = () => (0, 0);
+    public Func<(int Open, int Recovery)> Counts { get; set; } = () => (0, 0);
 
     public TrayIcon()
     {
@@ -169,9 +169,9 @@ internal sealed class TrayIcon : IDisposable
         NativeMethods.SetForegroundWindow(_hwnd); // これが無いとメニュー外クリックで消えない
         NativeMethods.GetCursorPos(out var cursor);
         var menu = NativeMethods.CreatePopupMenu();
-        var (published, removed) = Counts();
+        var (openCount, recoveryCount) = Counts();
         NativeMethods.AppendMenuW(menu, NativeMethods.MF_GRAYED | NativeMethods.MF_DISABLED, UIntPtr.Zero,
-            L10n.T("menu-counts", published, removed));
+            L10n.T("menu-counts", openCount, recoveryCount));
         NativeMethods.AppendMenuW(menu, NativeMethods.MF_SEPARATOR, UIntPtr.Zero, null);
 
         var sessions = Sessions();
@@ -209,7 +209,7 @@ internal sealed class TrayIcon : IDisposable
                 if (recoveryGroup || snap.HasToken) Add("menu-retry-upload", "retry");
                 NativeMethods.AppendMenuW(sub, NativeMethods.MF_SEPARATOR, UIntPtr.Zero, null);
                 Add("menu-discard", "discard");
-                NativeMethods.AppendMenuW(menu, NativeMethods.MF_POPUP, (UIntPtr)(long)sub,
+                NativeMethods.AppendMenuW(menu, NativeMethods.MF_POPUP, (UIntPtr)sub,
                     L10n.T("menu-session-title", snap.Filename, snap.OriginHost, status));
             }
             NativeMethods.AppendMenuW(menu, NativeMethods.MF_SEPARATOR, UIntPtr.Zero, null);

@@ -9,7 +9,7 @@ internal sealed record TraySession(
 	string OriginHost,
 	SessionStatus Status,
 	bool Dirty,
-	string LastError,
+	string? LastError,
 	bool NeedsRecovery,
 	bool HasToken,
 	bool IsManual);
