@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using LanreTia.Core;
 
@@ -24,7 +25,7 @@ internal static class InstanceIpc
         var security = new PipeSecurity();
         var user = WindowsIdentity.GetCurrent().User!;
         security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.FullControl,
-            System.Security.AccessControl.AccessControlType.Allow));
+            AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(
             PipeName,
             PipeDirection.In,
@@ -82,7 +83,7 @@ internal static class InstanceIpc
     /// Loops because a pipe read may return fewer bytes than asked; a zero return means the writer
     /// closed early.
     /// </summary>
-    private static bool ReadExact(System.IO.Stream stream, byte[] buffer)
+    private static bool ReadExact(Stream stream, byte[] buffer)
     {
         var got = 0;
         while (got < buffer.Length)

@@ -15,8 +15,8 @@ internal static partial class ShellIntegration
 	/// <summary>
 	/// ProcessPath can be null, so fall back to the expected exe name in the base directory.
 	/// </summary>
-	public static string ExePath => System.Environment.ProcessPath
-		?? System.IO.Path.Combine(System.AppContext.BaseDirectory, "LanreTia.App.exe");
+	public static string ExePath => Environment.ProcessPath
+		?? Path.Combine(AppContext.BaseDirectory, "LanreTia.App.exe");
 
 	public static void Register()
 	{
@@ -50,7 +50,7 @@ internal static partial class ShellIntegration
 			NativeMethods.SetCurrentProcessExplicitAppUserModelID(Aumid);
 			RegisterAumidDisplay(exe);
 		}
-		catch (System.Exception ex)
+		catch (Exception ex)
 		{
 			DeskLog.Line("register failed: " + ex.Message);
 		}
@@ -60,18 +60,18 @@ internal static partial class ShellIntegration
 	{
 		try
 		{
-			var programs = System.IO.Path.Combine(
-				System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs), "Galvilia");
-			System.IO.Directory.CreateDirectory(programs);
-			var lnk = System.IO.Path.Combine(programs, "LanreTia.lnk");
+			var programs = Path.Combine(
+				Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Galvilia");
+			Directory.CreateDirectory(programs);
+			var lnk = Path.Combine(programs, "LanreTia.lnk");
 			// This is null when WScript.Shell is not registered; then neither the shortcut nor its
 			// ID is written.
-			var shellType = System.Type.GetTypeFromProgID("WScript.Shell");
+			var shellType = Type.GetTypeFromProgID("WScript.Shell");
 			if (shellType is null) return;
-			dynamic shell = System.Activator.CreateInstance(shellType)!;
+			dynamic shell = Activator.CreateInstance(shellType)!;
 			dynamic link = shell.CreateShortcut(lnk);
 			link.TargetPath = exe;
-			link.WorkingDirectory = System.IO.Path.GetDirectoryName(exe);
+			link.WorkingDirectory = Path.GetDirectoryName(exe);
 			link.IconLocation = exe;
 			link.Description = "LanreTia";
 			link.Save();
@@ -79,7 +79,7 @@ internal static partial class ShellIntegration
 			// link COM object.
 			TrySetAumid(lnk);
 		}
-		catch (System.Exception ex)
+		catch (Exception ex)
 		{
 			DeskLog.Line("shortcut failed: " + ex.Message);
 		}
@@ -89,20 +89,16 @@ internal static partial class ShellIntegration
 	/// This has no members because it is only used to create the object and cast it; no method is
 	/// called through it.
 	/// </summary>
-	[System.Runtime.InteropServices.ComImportAttribute,
-		System.Runtime.InteropServices.GuidAttribute("000214F9-0000-0000-C000-000000000046"),
-		System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+	[ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	private interface IShellLinkW { }
 
 	/// <summary>
 	/// Methods must stay in native vtable order, because reordering them calls the wrong slot.
 	/// </summary>
-	[System.Runtime.InteropServices.ComImportAttribute,
-		System.Runtime.InteropServices.GuidAttribute("0000010b-0000-0000-C000-000000000046"),
-		System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+	[ComImport, Guid("0000010b-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	private interface IPersistFile
 	{
-		void GetClassID(out System.Guid pClassID);
+		void GetClassID(out Guid pClassID);
 		void IsDirty();
 		void Load([MarshalAs(UnmanagedType.LPWStr)] string pszFileName, uint dwMode);
 		void Save([MarshalAs(UnmanagedType.LPWStr)] string pszFileName, bool fRemember);
@@ -116,17 +112,15 @@ internal static partial class ShellIntegration
 	[StructLayout(LayoutKind.Sequential, Pack = 4)]
 	private struct PropertyKey
 	{
-		public System.Guid Fmtid;
+		public Guid Fmtid;
 		public uint Pid;
-		public PropertyKey(System.Guid fmtid, uint pid)
+		public PropertyKey(Guid fmtid, uint pid)
 		{
 			Fmtid = fmtid; Pid = pid;
 		}
 	}
 
-	[System.Runtime.InteropServices.ComImportAttribute,
-		System.Runtime.InteropServices.GuidAttribute("886D8EEB-8CFB-11D0-9D8B-00A0C90A90C7"),
-		System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+	[ComImport, Guid("886D8EEB-8CFB-11D0-9D8B-00A0C90A90C7"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	private interface IPropertyStore
 	{
 		void GetCount(out uint cProps);
@@ -141,9 +135,9 @@ internal static partial class ShellIntegration
 		// This key supplies the display name and icon shown on toasts for this app ID.
 		using var aum = Registry.CurrentUser.CreateSubKey($@"Software\Classes\AppUserModelId\{Aumid}");
 		aum.SetValue("DisplayName", "LanreTia");
-		var ico = System.IO.Path.Combine(
-			System.IO.Path.GetDirectoryName(exe) ?? System.AppContext.BaseDirectory, "Assets", "AppIcon.ico");
-		if (!System.IO.File.Exists(ico)) ico = exe;
+		var ico = Path.Combine(
+			Path.GetDirectoryName(exe) ?? AppContext.BaseDirectory, "Assets", "AppIcon.ico");
+		if (!File.Exists(ico)) ico = exe;
 		aum.SetValue("IconUri", ico);
 	}
 
@@ -156,7 +150,7 @@ internal static partial class ShellIntegration
 			((IPersistFile)link).Load(lnk, 0);
 			var store = (IPropertyStore)link;
 			// This is the System.AppUserModel property set; pid 5 holds the app ID.
-			var fmtid = new System.Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3");
+			var fmtid = new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3");
 			SetProp(store, new PropertyKey(fmtid, 5), Aumid);
 			SetProp(store, new PropertyKey(fmtid, 4), "LanreTia");
 			// Commit applies the values to the link, and Save then writes them to the .lnk file.
@@ -179,7 +173,7 @@ internal static partial class ShellIntegration
 	/// 8.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential)]
-	private struct PropVariant : System.IDisposable
+	private struct PropVariant : IDisposable
 	{
 		private ushort vt;
 		private ushort wReserved1, wReserved2, wReserved3;
@@ -192,9 +186,9 @@ internal static partial class ShellIntegration
 		}
 		public void Dispose()
 		{
-			if (p != System.IntPtr.Zero) Marshal.FreeCoTaskMem(p);
+			if (p != IntPtr.Zero) Marshal.FreeCoTaskMem(p);
 			// Zeroing the pointer makes a second Dispose do nothing.
-			p = System.IntPtr.Zero;
+			p = IntPtr.Zero;
 		}
 	}
 }

@@ -29,8 +29,8 @@ internal static class Toasts
 			// Register runs. Every invocation raises Activated, whatever the arguments are.
 			Manager.NotificationInvoked -= OnInvoked;
 			Manager.NotificationInvoked += OnInvoked;
-			var iconPath = System.IO.Path.Combine(
-				System.AppContext.BaseDirectory, "Assets", "AppIcon.ico");
+			var iconPath = Path.Combine(
+				AppContext.BaseDirectory, "Assets", "AppIcon.ico");
 			Manager.Register("LanreTia", new Uri(iconPath));
 			// This is set only on success, so Show is skipped when registration failed or is
 			// unsupported.
