@@ -166,21 +166,13 @@ public partial class App : Application
 
     private async Task ShowManual(string id, bool activate)
     {
-        if (_manualWindows.TryGetValue(id, out var existing))
-        {
-            existing.Present(activate);
-            return;
-        }
+        if (PresentExisting(id, activate)) return;
 
         var status = await _controller.ManualStatus(id);
         // The session may have left manual mode during the await, so no window opens for it then.
         if (status is null || !_controller.IsManual(id)) return;
         // Another call may have opened the window during the await; that one is raised instead.
-        if (_manualWindows.TryGetValue(id, out existing))
-        {
-            existing.Present(activate);
-            return;
-        }
+        if (PresentExisting(id, activate)) return;
 
         var win = new ManualDoneWindow(
             status,
@@ -189,6 +181,14 @@ public partial class App : Application
         _manualWindows[id] = win;
         win.Closed += (_, _) => _manualWindows.Remove(id);
         win.Present(activate);
+    }
+
+    /// <summary>Raises the session's Done window if one is open; false when there is none.</summary>
+    private bool PresentExisting(string id, bool activate)
+    {
+        if (!_manualWindows.TryGetValue(id, out var existing)) return false;
+        existing.Present(activate);
+        return true;
     }
 
     private void CloseManual(string id)
