@@ -149,7 +149,7 @@ internal sealed class TrayIcon : IDisposable
             var evt = lParam.ToInt32() & 0xFFFF;
             // A left click ends in NIN_SELECT and a right click in WM_CONTEXTMENU, each after its
             // button-up, so only these two open the menu.
-            if (evt is NativeMethods.WM_CONTEXTMENU || evt == NativeMethods.NIN_SELECT)
+            if (evt is NativeMethods.WM_CONTEXTMENU or NativeMethods.NIN_SELECT)
                 ShowMenu();
             return IntPtr.Zero;
         }
